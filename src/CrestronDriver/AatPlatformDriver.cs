@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -19,6 +21,9 @@ namespace EvvoNia.AAT.CrestronDriver
         /// <summary>A second reset tap within this window restarts the multiroom.</summary>
         private static readonly TimeSpan ConfirmWindow = TimeSpan.FromSeconds(10);
 
+        /// <summary>How long the licence server may take to answer.</summary>
+        private static readonly TimeSpan LicenseTimeout = TimeSpan.FromSeconds(10);
+
         /// <summary>The status lines, re-sent together whenever the controller reports a change.</summary>
         private static readonly string[] StatusIds =
         {
@@ -30,15 +35,22 @@ namespace EvvoNia.AAT.CrestronDriver
         private readonly string[] _zoneNames = new string[AatController.ZoneCount];
         private readonly string[] _inputNames = new string[AatController.InputCount];
 
+        private readonly DriverLogger _logger;
+        private readonly string _driverId;
+
         private string _host = string.Empty;
         private int _port = 5000;
         private bool _ready;
+        private string _licenseServer = string.Empty;
+        private volatile bool _licensed;
         /// <summary>When the first reset tap came; null when none is waiting for confirmation.</summary>
         private DateTime? _resetTap;
 
         public AatPlatformDriver(DriverControllerCreationArgs args, DriverImplementationResources resources)
             : base(DriverController.RootControllerId)
         {
+            _logger = resources.Logger;
+            _driverId = args.DriverId;
             Controller = new AatController(resources.Logger.Log);
             // Every user command asks the licence first.
             Controller.CommandsAllowed = () => IsLicensed;
@@ -91,8 +103,8 @@ namespace EvvoNia.AAT.CrestronDriver
         /// <summary>The language of every label and status text; Portuguese until configured.</summary>
         public Strings Strings { get; private set; } = Strings.Portuguese;
 
-        /// <summary>Whether commands may reach the multiroom.</summary>
-        public bool IsLicensed => false;
+        /// <summary>Whether commands may reach the multiroom: only once the licence server said yes.</summary>
+        public bool IsLicensed => _licensed;
 
         public string ZoneName(int zone)
             => string.IsNullOrEmpty(_zoneNames[zone - 1]) ? Strings.DefaultZoneName(zone) : _zoneNames[zone - 1];
@@ -207,6 +219,10 @@ namespace EvvoNia.AAT.CrestronDriver
         [EntityCommand(Id = "reconnect", FriendlyName = "Reconnect")]
         public void Reconnect() => Controller.Restart();
 
+        /// <summary>Asks the licence server again, in the background.</summary>
+        [EntityCommand(Id = "checkLicense", FriendlyName = "Check License")]
+        public void CheckLicense() => Task.Run(CheckLicenseAsync);
+
         // ------------------------------------------------------------------ configuration
 
         private ConfigurationItemErrors ApplyConfiguration(DataDrivenConfigurationController.ApplyConfigurationAction action,
@@ -250,6 +266,12 @@ namespace EvvoNia.AAT.CrestronDriver
             if (relabel)
                 RefreshAll();
 
+            if (TryRead(values, "licenseServer", out value))
+            {
+                _licenseServer = ConfigValues.ReadString(value) ?? string.Empty;
+                CheckLicense();
+            }
+
             var address = TryRead(values, "ipAddress", out value);
             if (address)
                 _host = ConfigValues.ReadString(value);
@@ -285,6 +307,46 @@ namespace EvvoNia.AAT.CrestronDriver
             foreach (var zone in _zones)
                 zone.Refresh();
             UpdateManagedDevices();
+        }
+
+        /// <summary>
+        /// Asks the licence server whether this installation is licensed: GET license?driverId=...
+        /// Only a 200 answer whose body is "licensed" licenses; anything else leaves the driver
+        /// unlicensed, and the log says why.
+        /// </summary>
+        private async Task CheckLicenseAsync()
+        {
+            var server = _licenseServer.Trim();
+            var licensed = false;
+            if (server.Length == 0)
+            {
+                _logger.Log("Licença não verificada: servidor de licença não configurado.");
+            }
+            else
+            {
+                try
+                {
+                    using (var client = new HttpClient { Timeout = LicenseTimeout })
+                    {
+                        var uri = new Uri(new Uri(server), "license?driverId=" + Uri.EscapeDataString(_driverId ?? string.Empty));
+                        var response = await client.GetAsync(uri).ConfigureAwait(false);
+                        var answer = (await response.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
+                        licensed = response.IsSuccessStatusCode && answer == "licensed";
+                        _logger.Log(licensed
+                            ? "Licença confirmada."
+                            : $"Licença recusada pelo servidor: {(int)response.StatusCode} {answer}");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.Log($"Falha ao verificar a licença em {server}: {ex.Message}");
+                }
+            }
+
+            if (licensed == _licensed)
+                return;
+            _licensed = licensed;
+            UpdateStatus();
         }
 
         private void Finish(bool sent)

@@ -134,6 +134,27 @@ namespace EvvoNia.AAT.Tests
             Assert.DoesNotContain(_device.Received, c => c.StartsWith("MUTEON") || c.StartsWith("VOLSET"));
         }
 
+        [Fact]
+        public void TheLicenceServersRefusalLeavesCommandsBlocked()
+        {
+            using (var server = new LicenseServerStandIn())
+            {
+                Connect(("licenseServer", server.Address));
+                Poll.Until(() => _log.Any(l => l.StartsWith("Licença recusada pelo servidor: 403")), "the refusal");
+                Assert.Equal(new[] { "GET /license?driverId=test-driver HTTP/1.1" }, server.Requests);
+                Assert.EndsWith("comandos bloqueados (licença)", Get("root", "connectionStatus"));
+            }
+        }
+
+        [Fact]
+        public void WithoutALicenceServerNothingIsAsked()
+        {
+            Assert.Null(Configure(("licenseServer", "")));
+            _driver.ExecuteCommand("root", "extension:doCommand", Parameter(("command", "checkLicense")));
+            Poll.Until(() => _log.Count(l => l.Contains("servidor de licença não configurado")) == 2, "both checks");
+            Assert.DoesNotContain(_log, l => l.StartsWith("Licença recusada") || l.StartsWith("Falha ao verificar"));
+        }
+
         private static DriverEntityValue Parameter(params (string Key, object Value)[] entries)
         {
             return new DriverEntityValue(entries.ToDictionary(e => e.Key,
