@@ -78,7 +78,7 @@ namespace EvvoNia.AAT.CrestronDriver
             Controller.ZoneChanged += zone =>
             {
                 _zones[zone - 1].Apply();
-                UpdateStatus();
+                NotifyPropertyChanged("multiroomStatus", new DriverEntityValue(MultiroomStatus));
             };
             Controller.StateChanged += () =>
             {

@@ -35,12 +35,12 @@ namespace EvvoNia.AAT.CrestronDriver
                 (entity, _) => new DriverEntityValue(read(entity)));
         }
 
-        /// <summary>A command whose one text parameter is one of the options' keys.</summary>
+        /// <summary>A command whose one parameter is one of the options' keys, as text or a number.</summary>
         public static CommandInstance ChoiceCommand(string id, string friendlyName, string parameterName,
             IList<KeyValuePair<string, string>> options, Action<string> execute)
         {
             return new DelegateCommandInstance(friendlyName, Choice(parameterName, options),
-                (entity, value) => execute(value?.GetValue<string>()));
+                (entity, value) => execute(value.HasValue ? ConfigValues.ReadString(value.Value) : null));
         }
 
         private static DriverEntityPropertyDefinition Choice(string friendlyName, IList<KeyValuePair<string, string>> options)
