@@ -93,7 +93,6 @@ namespace EvvoNia.AAT.CrestronDriver
             };
 
             _ready = true;
-            UpdateStatus();
         }
 
         public AatController Controller { get; }

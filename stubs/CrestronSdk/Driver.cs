@@ -64,9 +64,11 @@ namespace Crestron.DeviceDrivers.SDK
     /// <summary>The driver's manifest, embedded as JSON in its assembly, and its loggers.</summary>
     public sealed class DriverImplementationResources
     {
+        private readonly JObject _manifest;
+
         private DriverImplementationResources(JObject manifest, DriverLogger logger)
         {
-            Manifest = manifest;
+            _manifest = manifest;
             Logger = logger;
             InitLogger = logger;
         }
@@ -80,13 +82,12 @@ namespace Crestron.DeviceDrivers.SDK
                 return new DriverImplementationResources(JObject.Parse(reader.ReadToEnd()), args.Logger);
         }
 
-        public JObject Manifest { get; }
         public DriverLogger Logger { get; }
         public DriverLogger InitLogger { get; }
 
         /// <summary>The ids of the manifest's configuration items.</summary>
         public IList<string> ConfigurationItemIds
-            => (Manifest["configuration"]?["items"] as JArray ?? new JArray()).Select(i => (string)i["id"]).ToList();
+            => (_manifest["configuration"]?["items"] as JArray ?? new JArray()).Select(i => (string)i["id"]).ToList();
     }
 
     /// <summary>Why a configuration was refused: an error text per item id, and a message.</summary>

@@ -136,13 +136,18 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     /// extension:doCommand: its parameter holds "command" (an id, or "command:" and an id) and
     /// an optional "value" that is handed to that command.
     /// </summary>
-    public sealed class ExtensionDoCommandExecutor : CommandInstance
+    public class ExtensionDoCommandExecutor : CommandInstance
     {
         private readonly Func<string, CommandInstance> _getCommand;
         private readonly DriverLogger _logger;
 
         public ExtensionDoCommandExecutor(Func<string, CommandInstance> getCommand, DriverLogger logger)
-            : base("Do Command", DriverEntityPropertyDefinition.Create(DriverEntityValueType.DeviceDictionary))
+            : this("Do Command", getCommand, logger)
+        {
+        }
+
+        protected ExtensionDoCommandExecutor(string friendlyName, Func<string, CommandInstance> getCommand, DriverLogger logger)
+            : base(friendlyName, DriverEntityPropertyDefinition.Create(DriverEntityValueType.DeviceDictionary))
         {
             _getCommand = getCommand;
             _logger = logger;
@@ -150,25 +155,24 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         public override void Execute(object entity, DriverEntityValue? parameter)
         {
-            var id = Entry(parameter, "command")?.GetValue<string>() ?? string.Empty;
-            if (id.StartsWith("command:", StringComparison.Ordinal))
-                id = id.Substring("command:".Length);
-            Run(_getCommand, _logger, entity, id, Entry(parameter, "value"));
+            var id = CommandId(parameter);
+            var command = _getCommand(id);
+            if (command == null)
+                _logger.Log("Unknown command: " + id);
+            else
+                command.Execute(entity, Entry(parameter, "value"));
         }
 
-        internal static DriverEntityValue? Entry(DriverEntityValue? parameter, string key)
+        protected virtual string CommandId(DriverEntityValue? parameter)
+        {
+            var id = Entry(parameter, "command")?.GetValue<string>() ?? string.Empty;
+            return id.StartsWith("command:", StringComparison.Ordinal) ? id.Substring("command:".Length) : id;
+        }
+
+        protected static DriverEntityValue? Entry(DriverEntityValue? parameter, string key)
         {
             var entries = parameter?.GetValue<IDictionary<string, DriverEntityValue?>>();
             return entries != null && entries.TryGetValue(key, out var value) ? value : null;
-        }
-
-        internal static void Run(Func<string, CommandInstance> getCommand, DriverLogger logger, object entity, string id, DriverEntityValue? value)
-        {
-            var command = getCommand(id);
-            if (command == null)
-                logger.Log("Unknown command: " + id);
-            else
-                command.Execute(entity, value);
         }
     }
 
@@ -176,23 +180,17 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
     /// extension:setPropertyValue: its parameter holds "propertyId" and "value"; runs the
     /// property's setter command, "set" and the id with its first letter upper-cased.
     /// </summary>
-    public sealed class ExtensionSetPropertyValueExecutor : CommandInstance
+    public sealed class ExtensionSetPropertyValueExecutor : ExtensionDoCommandExecutor
     {
-        private readonly Func<string, CommandInstance> _getCommand;
-        private readonly DriverLogger _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, CommandInstance> getCommand, DriverLogger logger)
-            : base("Set Property Value", DriverEntityPropertyDefinition.Create(DriverEntityValueType.DeviceDictionary))
+            : base("Set Property Value", getCommand, logger)
         {
-            _getCommand = getCommand;
-            _logger = logger;
         }
 
-        public override void Execute(object entity, DriverEntityValue? parameter)
+        protected override string CommandId(DriverEntityValue? parameter)
         {
-            var id = ExtensionDoCommandExecutor.Entry(parameter, "propertyId")?.GetValue<string>() ?? string.Empty;
-            var setter = id.Length == 0 ? id : "set" + char.ToUpperInvariant(id[0]) + id.Substring(1);
-            ExtensionDoCommandExecutor.Run(_getCommand, _logger, entity, setter, ExtensionDoCommandExecutor.Entry(parameter, "value"));
+            var id = Entry(parameter, "propertyId")?.GetValue<string>() ?? string.Empty;
+            return id.Length == 0 ? id : "set" + char.ToUpperInvariant(id[0]) + id.Substring(1);
         }
     }
 
