@@ -54,7 +54,8 @@ namespace EvvoNia.AAT.Tests
             _device.Zones[1].Bass = 10;
             _device.Zones[1].Balance = 8;
 
-            Connect(("zone2Name", "Sala"), ("input3Name", "TV"));
+            // A ceiling of 50 % is device level 74, so the zone is at its top.
+            Connect(("zone2Name", "Sala"), ("input3Name", "TV"), ("zone2MaxVolume", 50L));
 
             Assert.Equal(new[] { "root", "zone1", "zone2", "zone3", "zone4", "zone5", "zone6" }, _driver.ControllerIds);
             var devices = _driver.GetPropertyValue("root", "platform:managedDevices").Value
@@ -62,9 +63,9 @@ namespace EvvoNia.AAT.Tests
             Assert.Equal(6, devices.Count);
             Assert.Equal("{uxCategory: Audio, name: Sala, manufacturer: AAT, model: PMR, serialNumber: zone2}", devices["zone2"].ToString());
 
-            Poll.Until(() => Get("zone2", "volume") == "50", "zone 2 volume");
+            Poll.Until(() => Get("zone2", "volume") == "100", "zone 2 volume");
             Assert.Equal(("3", "3", "0", "-2"), (Get("zone2", "input"), Get("zone2", "bass"), Get("zone2", "treble"), Get("zone2", "balance")));
-            Assert.Equal("TV • 50%", Get("zone2", "tileStatus"));
+            Assert.Equal("TV • 100%", Get("zone2", "tileStatus"));
             Assert.Equal("Sala", Get("zone2", "deviceLabel"));
         }
 
