@@ -24,7 +24,7 @@ namespace EvvoNia.AAT.CrestronDriver
         /// <summary>How long the licence server may take to answer.</summary>
         private static readonly TimeSpan LicenseTimeout = TimeSpan.FromSeconds(10);
 
-        /// <summary>The status lines, re-sent together whenever the controller reports a change.</summary>
+        /// <summary>The status lines, re-sent together when the connection, the device or the language changes.</summary>
         private static readonly string[] StatusIds =
         {
             "onlineIndicator:isOnline", "readyIndicator:isReady", "connectionStatus", "deviceStatus",
@@ -70,7 +70,7 @@ namespace EvvoNia.AAT.CrestronDriver
                     resources, args.DriverDataDirectoryPath);
             UpdateManagedDevices();
 
-            // The zones are started once the host holds them, so their first notifications reach it.
+            // The zones are handed to the host as sub-controllers, then started.
             UpdateSubControllers(_zones.Select(z => new ConfigurableDriverEntity(z.ControllerId, z, null)).ToList(), new string[0]);
             foreach (var zone in _zones)
                 zone.Start();
@@ -211,8 +211,8 @@ namespace EvvoNia.AAT.CrestronDriver
         public void Refresh()
         {
             Controller.RequestStatus();
+            ActionStatus = Strings.Done;
             RefreshAll();
-            Finish(true);
         }
 
         [EntityCommand(Id = "reconnect", FriendlyName = "Reconnect")]

@@ -151,28 +151,19 @@ namespace Crestron.DeviceDrivers.SDK
     public sealed class DelegateDataDrivenConfigurationController : DataDrivenConfigurationController
     {
         private readonly Func<ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> _apply;
-        private readonly Func<IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> _validate;
-        private readonly Action _applied;
 
-        /// <param name="validate">Optional: runs first, and refuses with its errors.</param>
-        /// <param name="applied">Optional: runs after a configuration was applied.</param>
+        /// <param name="validate">Optional; this stand-in does not call it (the driver passes null).</param>
+        /// <param name="applied">Optional; this stand-in does not call it (the driver passes null).</param>
         public DelegateDataDrivenConfigurationController(DataDrivenConfigurationControllerArgs args,
             Func<ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply,
             Func<IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> validate, Action applied)
             : base(args)
         {
             _apply = apply;
-            _validate = validate;
-            _applied = applied;
         }
 
         protected override ConfigurationItemErrors ApplyConfiguration(ApplyConfigurationAction action, string step, IDictionary<string, DriverEntityValue?> values)
-        {
-            var errors = _validate?.Invoke(values) ?? _apply(action, step, values);
-            if (errors == null)
-                _applied?.Invoke();
-            return errors;
-        }
+            => _apply(action, step, values);
     }
 
     /// <summary>What the host holds of a driver: properties, commands and configuration by controller id.</summary>

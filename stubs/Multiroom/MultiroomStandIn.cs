@@ -57,8 +57,6 @@ namespace EvvoNia.AAT.Stubs
         /// <summary>Every command received, as "VOLSET 2 40", in order.</summary>
         public ConcurrentQueue<string> Received { get; } = new ConcurrentQueue<string>();
 
-        public int ClientCount { get { lock (_clients) return _clients.Count; } }
-
         public static void Main(string[] args)
         {
             var standIn = new MultiroomStandIn(args.Length > 0 ? int.Parse(args[0]) : 0,
