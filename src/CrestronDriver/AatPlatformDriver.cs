@@ -185,7 +185,7 @@ namespace EvvoNia.AAT.CrestronDriver
         public void AllZonesOff()
         {
             Controller.AllZonesOff();
-            Finish(true);
+            Finish(IsLicensed);
         }
 
         /// <summary>Restarts the multiroom on a second tap within the confirmation window.</summary>

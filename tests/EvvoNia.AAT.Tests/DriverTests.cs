@@ -128,10 +128,12 @@ namespace EvvoNia.AAT.Tests
 
             _driver.ExecuteCommand("zone3", "extension:setPropertyValue", Parameter(("propertyId", "volume"), ("value", 80.0)));
             _driver.ExecuteCommand("zone3", "extension:doCommand", Parameter(("command", "command:turnOff")));
+            _driver.ExecuteCommand("root", "extension:doCommand", Parameter(("command", "allZonesOff")));
 
             Assert.Contains("zone3 volume = " + Get("zone3", "volume"), notified);
             Assert.Contains("zone3 isOn = True", notified);
             Assert.Contains("Comando ignorado (licença)", _log);
+            Assert.Equal("", Get("root", "actionStatus"));
             Assert.DoesNotContain(_device.Received, c => c.StartsWith("MUTEON") || c.StartsWith("VOLSET"));
         }
 
