@@ -35,18 +35,12 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public IList<KeyValuePair<string, string>> Options { get; set; }
     }
 
+    /// <summary>How the host presents a property; this stand-in has no panel, so it keeps none of it.</summary>
     public sealed class DriverEntityPropertyMetadata
     {
         public DriverEntityPropertyMetadata(bool programmable, bool extensionUiProperty, bool hidden)
         {
-            Programmable = programmable;
-            ExtensionUiProperty = extensionUiProperty;
-            Hidden = hidden;
         }
-
-        public bool Programmable { get; }
-        public bool ExtensionUiProperty { get; }
-        public bool Hidden { get; }
     }
 
     public abstract class PropertyInstance
@@ -54,11 +48,9 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         protected PropertyInstance(DriverEntityPropertyDefinition definition, DriverEntityPropertyMetadata metadata)
         {
             Definition = definition;
-            Metadata = metadata;
         }
 
         public DriverEntityPropertyDefinition Definition { get; }
-        public DriverEntityPropertyMetadata Metadata { get; }
 
         public abstract DriverEntityValue? GetValue(object entity);
     }
@@ -217,9 +209,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
                     continue;
                 var definition = DriverEntityPropertyDefinition.Create(attribute.Type);
                 definition.FriendlyName = attribute.FriendlyName;
-                var metadata = property.GetCustomAttribute<EntityPropertyMetadataAttribute>();
                 AddProperty(this, attribute.Id ?? Camel(property.Name), new DelegatePropertyInstance(definition,
-                    new DriverEntityPropertyMetadata(false, metadata?.ExtensionUiProperty ?? false, false),
+                    new DriverEntityPropertyMetadata(false, false, false),
                     (entity, _) => ToValue(property.GetValue(entity))));
             }
 
