@@ -316,6 +316,10 @@ namespace EvvoNia.AAT.Core
 
                 lock (_lock)
                 {
+                    // Checked again under the lock, so the NotConfigured set by a Stop that ran
+                    // since the loop's check is not overwritten with Connecting.
+                    if (ct.IsCancellationRequested)
+                        break;
                     host = _host;
                     port = _port;
                     _state = AatState.Connecting;
@@ -415,6 +419,9 @@ namespace EvvoNia.AAT.Core
                     break;
                 }
             }
+
+            // A cancelled run retries no more, so it reports no wait.
+            RetrySeconds = 0;
         }
 
         // ---------- commands ----------

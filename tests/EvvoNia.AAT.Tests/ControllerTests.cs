@@ -156,6 +156,11 @@ namespace EvvoNia.AAT.Tests
                 _controller.Configure("127.0.0.1", ((IPEndPoint)silent.LocalEndpoint).Port);
                 Poll.Until(() => _controller.State == AatState.Disconnected, "keep-alive loss");
                 Assert.Equal("no answer", _controller.LastError);
+
+                // Stopped while it waits to retry, it reports no retry any more.
+                Poll.Until(() => _controller.RetrySeconds == 30, "waiting to retry");
+                _controller.Stop();
+                Poll.Until(() => _controller.RetrySeconds == 0, "no retry after stop");
             }
             finally
             {
