@@ -33,6 +33,7 @@ namespace EvvoNia.AAT.CrestronDriver
         private readonly Timer _volumeTimer;
 
         private double? _pendingVolume;
+        private readonly object _volumeLock = new object();
         /// <summary>
         /// Starts true so that everything set during construction updates the fields without
         /// raising change notifications. Start clears it.
@@ -201,7 +202,8 @@ namespace EvvoNia.AAT.CrestronDriver
             // Rounded to a whole percent and clamped. For example, 104.6 becomes 100 and 42.4
             // becomes 42.
             value = Math.Max(0, Math.Min(100, Math.Round(value)));
-            _pendingVolume = value;
+            lock (_volumeLock)
+                _pendingVolume = value;
             // Shown immediately, before the matrix confirms it.
             Publish("volume", value, ref _volume);
             UpdateTile();
@@ -414,10 +416,16 @@ namespace EvvoNia.AAT.CrestronDriver
         /// </summary>
         private void FlushVolume()
         {
-            var v = _pendingVolume;
+            double? v;
+            // Read and cleared under one lock, so a value that SetVolume stores meanwhile stays
+            // pending for the next tick instead of being wiped.
+            lock (_volumeLock)
+            {
+                v = _pendingVolume;
+                // Cleared before sending, so the Apply below publishes the matrix's own volume again.
+                _pendingVolume = null;
+            }
             if (!v.HasValue) return;
-            // Cleared before sending, so the Apply below publishes the matrix's own volume again.
-            _pendingVolume = null;
 
             // A volume change on a zone that is off turns the zone on first.
             if (!_isOn) Controller.ZoneOn(Zone);
