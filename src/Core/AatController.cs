@@ -213,7 +213,7 @@ namespace EvvoNia.AAT.Core
         public int MaxLevel(int zone)
         {
             lock (_lock)
-                return Valid(zone) ? VolumeMath.MaxDeviceLevel(_maxPercent[zone - 1], Logarithmic) : 87;
+                return Valid(zone) ? VolumeMath.MaxDeviceLevel(_maxPercent[zone - 1], Logarithmic) : AatProtocol.VolumeMax;
         }
 
         /// <summary>A zone's level as a percentage of its configured ceiling.</summary>
@@ -621,7 +621,7 @@ namespace EvvoNia.AAT.Core
                 return false;
 
             // Clamped to 0..14, so 20 becomes 14 and -3 becomes 0.
-            level = Math.Max(0, Math.Min(14, level));
+            level = Math.Max(0, Math.Min(AatProtocol.ToneMax, level));
             Update(zone, z => apply(z, level));
             return Send($"{command} {zone} {level}");
         }
@@ -632,7 +632,7 @@ namespace EvvoNia.AAT.Core
                 return false;
 
             // Clamped to 0..20.
-            level = Math.Max(0, Math.Min(20, level));
+            level = Math.Max(0, Math.Min(AatProtocol.BalanceMax, level));
             Update(zone, z => z.Balance = level);
             return Send($"BALSET {zone} {level}");
         }

@@ -93,12 +93,12 @@ namespace EvvoNia.AAT.CrestronDriver
                 e => ((AatZoneEntity)e)._volume));
             // Tone is exposed as an offset from ToneCenter. For example, wire 10 is shown as +3
             // and wire 0 as -7.
-            AddProperty(this, "bass", DynamicDefinitions.Number("Bass", -7, 7, 1, null,
+            AddProperty(this, "bass", DynamicDefinitions.Number("Bass", -ToneCenter, ToneCenter, 1, null,
                 e => ((AatZoneEntity)e)._bass));
-            AddProperty(this, "treble", DynamicDefinitions.Number("Treble", -7, 7, 1, null,
+            AddProperty(this, "treble", DynamicDefinitions.Number("Treble", -ToneCenter, ToneCenter, 1, null,
                 e => ((AatZoneEntity)e)._treble));
             // Balance is exposed as an offset from BalanceCenter, so wire 0..20 becomes -10..+10.
-            AddProperty(this, "balance", DynamicDefinitions.Number("Balance", -10, 10, 1, null,
+            AddProperty(this, "balance", DynamicDefinitions.Number("Balance", -BalanceCenter, BalanceCenter, 1, null,
                 e => ((AatZoneEntity)e)._balance));
 
             // No definition-changed event here, because the entity is still being built and
@@ -344,7 +344,7 @@ namespace EvvoNia.AAT.CrestronDriver
 
             // Only inputs 1..8 map to a selector option. Anything else is shown as no selection
             // (empty).
-            var input = z.Input >= 1 && z.Input <= 8 ? z.Input.ToString(CultureInfo.InvariantCulture) : string.Empty;
+            var input = z.Input >= 1 && z.Input <= AatController.InputCount ? z.Input.ToString(CultureInfo.InvariantCulture) : string.Empty;
             if (input != _input)
             {
                 _input = input;
@@ -383,7 +383,7 @@ namespace EvvoNia.AAT.CrestronDriver
         {
             // Option keys are the input numbers "1".."8" in invariant form. Only the display names
             // vary.
-            var options = Enumerable.Range(1, 8)
+            var options = Enumerable.Range(1, AatController.InputCount)
                 .Select(n => new System.Collections.Generic.KeyValuePair<string, string>(
                     n.ToString(CultureInfo.InvariantCulture), _platform.InputName(n)))
                 .ToList();
