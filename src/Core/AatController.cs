@@ -843,11 +843,11 @@ namespace EvvoNia.AAT.Core
 
             // With KeepAlive at 60 s, a device timeout of 30 sends "TCPTIMEOUT 90", and a timeout
             // of 120 sends nothing.
-            var test = (int)Math.Ceiling(KeepAlive.TotalSeconds);
-            if (_deviceTimeout > 0 && _deviceTimeout <= test && !_triedTimeout && AatProtocol.FirmwareAtLeast(Firmware, MinFirmware))
+            var keepAliveSeconds = (int)Math.Ceiling(KeepAlive.TotalSeconds);
+            if (_deviceTimeout > 0 && _deviceTimeout <= keepAliveSeconds && !_triedTimeout && AatProtocol.FirmwareAtLeast(Firmware, MinFirmware))
             {
                 _triedTimeout = true;
-                Send($"TCPTIMEOUT {(test + 30).ToString(CultureInfo.InvariantCulture)}");
+                Send($"TCPTIMEOUT {(keepAliveSeconds + 30).ToString(CultureInfo.InvariantCulture)}");
             }
         }
 

@@ -24,14 +24,14 @@ namespace EvvoNia.AAT.CrestronDriver
         /// produces one command instead of a torrent of them.</summary>
         private static readonly TimeSpan Debounce = TimeSpan.FromMilliseconds(250);
 
-        /// <summary>
-        /// Volume shown to users but not yet sent to the matrix. While it has a value, Apply leaves
-        /// the displayed volume alone so a slider does not jump back mid-drag.
-        /// </summary>
         private readonly AatPlatformDriver _platform;
         private readonly UiDefinitionProperty _uiDefinition;
         private readonly Timer _volumeTimer;
 
+        /// <summary>
+        /// Volume shown to users but not yet sent to the matrix. While it has a value, Apply leaves
+        /// the displayed volume alone so a slider does not jump back mid-drag.
+        /// </summary>
         private double? _pendingVolume;
         private readonly object _volumeLock = new object();
         /// <summary>
