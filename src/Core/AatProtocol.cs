@@ -199,7 +199,7 @@ namespace EvvoNia.AAT.Core
         /// <summary>
         /// Split a "zone+value" payload around the zone number at its start.
         /// </summary>
-        public static ValueTuple<int, string> SplitZone(string data)
+        public static (int, string) SplitZone(string data)
         {
             data = (data ?? string.Empty).Trim();
             var index = 0;
@@ -211,12 +211,12 @@ namespace EvvoNia.AAT.Core
             if (index == 0)
             {
                 // Text with no leading digits gives zone 0 and the whole trimmed text.
-                return new ValueTuple<int, string>(0, data);
+                return (0, data);
             }
 
             // "3ON" gives (3, "ON") and "12 40" gives (12, "40"). A digit run too long for int
             // gives zone 0.
-            return new ValueTuple<int, string>(ToInt(data.Substring(0, index), 0), data.Substring(index).Trim());
+            return (ToInt(data.Substring(0, index), 0), data.Substring(index).Trim());
         }
 
         /// <summary>Whether the value reads as ON (case-insensitive).</summary>

@@ -19,13 +19,11 @@ namespace EvvoNia.AAT.CrestronDriver
 
             foreach (var id in Strings.LabelIds)
             {
-                // Each getter lambda captures its own label id.
-                var labelId = id;
                 var definition = DriverEntityPropertyDefinition.Create(DriverEntityValueType.Text);
 
                 // Resolved on every read, so a language change needs no re-registration.
-                addProperty(labelId, new DelegatePropertyInstance(definition, presentation,
-                    (_, __) => new DriverEntityValue(strings().Label(labelId))));
+                addProperty(id, new DelegatePropertyInstance(definition, presentation,
+                    (_, __) => new DriverEntityValue(strings().Label(id))));
             }
         }
 
