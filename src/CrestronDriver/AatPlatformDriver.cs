@@ -38,8 +38,6 @@ namespace EvvoNia.AAT.CrestronDriver
         private readonly DriverLogger _logger;
         private readonly string _driverId;
 
-        private string _host = string.Empty;
-        private int _port = 5000;
         private bool _ready;
         private string _licenseServer = string.Empty;
         private volatile bool _licensed;
@@ -271,17 +269,18 @@ namespace EvvoNia.AAT.CrestronDriver
                 CheckLicense();
             }
 
+            // An item left out keeps what the controller already points at.
             var address = TryRead(values, "ipAddress", out value);
-            if (address)
-                _host = ConfigValues.ReadString(value);
+            var host = address ? ConfigValues.ReadString(value) : Controller.Host;
+            var port = Controller.Port;
             if (TryRead(values, "port", out value))
             {
-                _port = ConfigValues.ReadInt(value, 5000);
+                port = ConfigValues.ReadInt(value, 5000);
                 address = true;
             }
 
             if (address)
-                Controller.Configure(_host, _port);
+                Controller.Configure(host, port);
             return null;
         }
 
