@@ -198,12 +198,12 @@ namespace Crestron.DeviceDrivers.SDK
         private readonly ConfigurableDriverEntity _root;
         private readonly ConcurrentDictionary<string, ConfigurableDriverEntity> _entities = new ConcurrentDictionary<string, ConfigurableDriverEntity>();
 
-        /// <param name="subControllers">Optional sub-controllers beside those that the root entity hands over.</param>
+        /// <param name="subControllers">Optional; this stand-in does not read it (the driver passes null).</param>
         public DispatchingDeviceController(ConfigurableDriverEntity root, DriverControllerCreationArgs args, IEnumerable<ConfigurableDriverEntity> subControllers)
         {
             _root = root;
             Attach(root);
-            foreach (var entity in root.Entity.SubControllers.Concat(subControllers ?? Enumerable.Empty<ConfigurableDriverEntity>()))
+            foreach (var entity in root.Entity.SubControllers)
                 Attach(entity);
             root.Entity.SubControllersChanged += (added, removedIds) =>
             {
